@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace Dramevan.Web.Helpers
+{
+    public interface ICameraManager
+    {
+        /// <summary>
+        /// Each operation addresses one camera by its integer id.
+        /// </summary>
+        void PanLeft(int cameraid);
+        void PanRight(int cameraid);
+        void TiltUp(int cameraid);
+        void TiltDown(int cameraid);
+        void ZoomIn(int cameraid);
+        void ZoomOut(int cameraid);
+        void PTZCameraSetPreset(int cameraid, string presetname);
+        void PTZCameraRemovePreset(int cameraid, string presetname);
+        void PTZGotoPosition(int cameraid, string presetname);
+        List<string> FetchPTZPositions(int cameraid);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dramevan.Web.Helpers.VideoWriter
+{
+    /// <summary>
+    /// Raised when a new sequence begins.
+    /// </summary>
+    public delegate void StartSequenceHandler();
+}

@@ -2,17 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
 using avs;
-using Avs.BusinessLayer;
-using Avs.DataAccessLayer;
-using Avs.DataAccessLayer.FileSystemManagers;
+using Dramevan.Repositories.Interfaces;
 using Dramevan.Web.Helpers;
-using Dramevan.Web.Helpers.Log;
 using Dramevan.Web.JsonModel;
-using Dramevan.Web.Services;
+using Dramevan.Web.Service.ServiceBehaviors;
 using CSharp.Library;
+using Unity;
 using CameraManager = avs.CameraManager;
 
 namespace Dramevan.Web
@@ -166,5 +168,246 @@ namespace Dramevan.Web
         [OperationContract]
         [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "getSelectedLayout?username={username}&type={type}")]
         Guid GetSelectedLayout(string username, string type);
+    }
+
+    /// <summary>
+    /// Sessions, recording and cameras, handed on to the simulation and camera managers.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceErrorBehavior(typeof(ErrorHandler))]
+    public class AvsWebservice : IAvsWebservice
+    {
+        private ISimulationManager _simulationManager;
+        private ICameraManager _cameraManager;
+        private IUnitOfWork _unitOfWork;
+
+        public AvsWebservice(ISimulationManager simulationManager, ICameraManager cameraManager, IUnitOfWork unitOfWork)
+        {
+            _simulationManager = simulationManager;
+            _cameraManager = cameraManager;
+            _unitOfWork = unitOfWork;
+        }
+
+        public AvsWebservice()
+        {
+            _simulationManager = Bootstrapper.Container.Resolve<ISimulationManager>();
+            _cameraManager = Bootstrapper.Container.Resolve<ICameraManager>();
+            _unitOfWork = Bootstrapper.Container.Resolve<IUnitOfWork>();
+        }
+
+        public Guid SessionCreate(Guid callerId, long utcFileTime, bool checkDiskSpace, string hostname = "", string username = "", string command = "")
+        {
+            DateTime clientTime = utcFileTime == 0 ? default(DateTime) : DateTime.FromFileTimeUtc(utcFileTime);
+            Guid id = _simulationManager.SessionCreate(callerId, clientTime, checkDiskSpace, hostname, username);
+            if (!string.IsNullOrEmpty(command))
+            {
+                SessionRecord(id, command, 0);
+            }
+            return id;
+        }
+
+        public Guid CurrentOrCreateSimulation(bool checkDiskSpace, string hostname = "", string username = "")
+        {
+            return _simulationManager.CurrentOrCreateSimulation(checkDiskSpace, hostname, username);
+        }
+
+        public void SessionRecord(Guid id, string command, int lic)
+        {
+            switch ((command ?? string.Empty).ToLowerInvariant())
+            {
+                case "start":
+                    _simulationManager.StartRecording(id);
+                    break;
+                case "stop":
+                    _simulationManager.StopRecording(id);
+                    break;
+                default:
+                    throw InvalidArgument("The recording command must be start or stop, not " + command);
+            }
+        }
+
+        public void SessionAddFile(Guid id, string filename, Stream stream)
+        {
+            _simulationManager.AddFile(id, filename, stream);
+        }
+
+        public void SessionClose(Guid id)
+        {
+            _simulationManager.SessionClose(id);
+        }
+
+        public void SessionDebrief(Guid id, int lic)
+        {
+            _simulationManager.SessionClose(id, false, true);
+        }
+
+        public void PanLeft(int cameraid)
+        {
+            _cameraManager.PanLeft(cameraid);
+        }
+
+        public void PanRight(int cameraid)
+        {
+            _cameraManager.PanRight(cameraid);
+        }
+
+        public void TiltUp(int cameraid)
+        {
+            _cameraManager.TiltUp(cameraid);
+        }
+
+        public void TiltDown(int cameraid)
+        {
+            _cameraManager.TiltDown(cameraid);
+        }
+
+        public void ZoomIn(int cameraid)
+        {
+            _cameraManager.ZoomIn(cameraid);
+        }
+
+        public void ZoomOut(int cameraid)
+        {
+            _cameraManager.ZoomOut(cameraid);
+        }
+
+        public void PTZGotoPosition(int cameraid, string presetname)
+        {
+            _cameraManager.PTZGotoPosition(cameraid, presetname);
+        }
+
+        public void PTZCameraSetPreset(int cameraid, string presetname)
+        {
+            _cameraManager.PTZCameraSetPreset(cameraid, presetname);
+        }
+
+        public void PTZCameraRemovePreset(int cameraid, string presetname)
+        {
+            _cameraManager.PTZCameraRemovePreset(cameraid, presetname);
+        }
+
+        public List<string> PTZFetchCameraPositions(int cameraid)
+        {
+            return _cameraManager.FetchPTZPositions(cameraid);
+        }
+
+        /// <summary>
+        /// Moves the files that the CPR card reader left in its folder into the active session.
+        /// </summary>
+        public CardDataResult ImportCPRCardData()
+        {
+            var result = new CardDataResult();
+            string folder = SiteConfiguration.CprCardDataFolder;
+            if (!_simulationManager.IsSessionActive)
+            {
+                result.Message = "No session is active.";
+            }
+            else if (folder == null || !Directory.Exists(folder))
+            {
+                result.Message = "There is no CPR card data folder " + folder;
+            }
+            else if (Directory.GetFiles(folder).Length == 0)
+            {
+                result.Message = "The CPR card data folder holds no files.";
+            }
+            else
+            {
+                foreach (string file in Directory.GetFiles(folder))
+                {
+                    using (Stream stream = File.OpenRead(file))
+                    {
+                        _simulationManager.AddFile(_simulationManager.GetSimulationId(), Path.GetFileName(file), stream);
+                    }
+                    File.Delete(file);
+                    result.ImportedFiles.Add(Path.GetFileName(file));
+                }
+            }
+            return result;
+        }
+
+        public void ImportVideoSession(Guid id, Guid videoId, int time)
+        {
+            _simulationManager.ImportVideoSession(id, videoId, time);
+        }
+
+        public void KeepAlive()
+        {
+            _simulationManager.KeepAlive();
+        }
+
+        public SimViewStatus GetStatus(string filterName)
+        {
+            FilterType filter = FilterType.None;
+            if (!string.IsNullOrEmpty(filterName) && (!Enum.TryParse(filterName, true, out filter) || !Enum.IsDefined(typeof(FilterType), filter)))
+            {
+                throw InvalidArgument("Unknown filter " + filterName);
+            }
+            var status = new SimViewStatus
+            {
+                IsSessionActive = _simulationManager.IsSessionActive,
+                IsRecording = _simulationManager.IsRecording,
+                SessionId = _simulationManager.GetSimulationId(),
+                ElapsedRecordingSeconds = _simulationManager.ElapsedRecordingTime.TotalSeconds,
+                LastKeepAlive = _simulationManager.LastKeepAlive
+            };
+            status.Devices.AddRange(_simulationManager.DevicesAndGraphs
+                .Select(device => new DeviceStatus { Id = device.Key.Id, Name = device.Key.Name, Error = device.Value.Error })
+                .Where(device => filter != FilterType.ErrorsOnly || device.Error != null));
+            return status;
+        }
+
+        /// <summary>
+        /// Begins a new session for the caller; SessionCreate closes the active one by force.
+        /// </summary>
+        public void Reset(string callerId, string hostname = "", string username = "")
+        {
+            Guid caller;
+            if (!Guid.TryParse(callerId, out caller))
+            {
+                throw InvalidArgument("The caller id is not a Guid: " + callerId);
+            }
+            _simulationManager.SessionCreate(caller, default(DateTime), false, hostname, username);
+        }
+
+        public About About()
+        {
+            Assembly assembly = typeof(AvsWebservice).Assembly;
+            return new About
+            {
+                Name = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute))).Product,
+                Version = assembly.GetName().Version.ToString()
+            };
+        }
+
+        public void PutSelectedLayout(string username, string id, string type)
+        {
+            Guid layoutId;
+            if (!Guid.TryParse(id, out layoutId))
+            {
+                throw InvalidArgument("The layout id is not a Guid: " + id);
+            }
+            var layout = _unitOfWork.SelectedLayout.SingleOrDefault(x => x.UserName == username && x.Type == type);
+            if (layout == null)
+            {
+                _unitOfWork.SelectedLayout.Insert(new Poco.SelectedLayout { UserName = username, Type = type, LayoutId = layoutId });
+            }
+            else
+            {
+                layout.LayoutId = layoutId;
+            }
+            _unitOfWork.Save();
+        }
+
+        public Guid GetSelectedLayout(string username, string type)
+        {
+            var layout = _unitOfWork.SelectedLayout.SingleOrDefault(x => x.UserName == username && x.Type == type);
+            return layout == null ? Guid.Empty : layout.LayoutId;
+        }
+
+        private static WebFaultException<WebFaultExceptionMessage> InvalidArgument(string message)
+        {
+            return WebFaultExceptionMessage.Fault(HttpStatusCode.BadRequest, WebFaultExceptions.InvalidArgument, message);
+        }
     }
 }

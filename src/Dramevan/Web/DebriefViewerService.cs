@@ -18,11 +18,10 @@ using Dramevan.Web.Helpers.Zip;
 using Dramevan.Web.JsonModel;
 using Dramevan.Web.Service;
 using Dramevan.Web.Service.ServiceBehaviors;
-using CSharp.Library.Enums;
 using CSharp.Library.Extensions;
 using CSharp.Library.Log;
 using UnifiedTools_CS;
-using Microsoft.Practices.Unity;
+using Unity;
 using ZipHandler = Dramevan.Web.Helpers.Zip.ZipHandler;
 
 namespace Dramevan.Web
@@ -692,7 +691,7 @@ namespace Dramevan.Web
             return lastChange = DateTime.SpecifyKind(lastChange, DateTimeKind.Utc);
         }
 
-        private string SaveFile(Poco.Simulation simulation, string pathToSaveFiles, string filename, byte[] content, DateTime newDate)
+        internal string SaveFile(Poco.Simulation simulation, string pathToSaveFiles, string filename, byte[] content, DateTime newDate)
         {
             var absoluteFileName = CombineWithinFolder(pathToSaveFiles, filename);
 

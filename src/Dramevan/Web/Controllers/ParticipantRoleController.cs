@@ -1,8 +1,6 @@
 using System.Web.Mvc;
 using Dramevan.Poco;
 using Dramevan.Repositories.Interfaces;
-using Dramevan.Web.Services;
-using Dramevan.Web.ViewModels;
 
 
 namespace Dramevan.Web.Controllers

@@ -30,6 +30,7 @@ namespace Dramevan.Web.Helpers
         /// </summary>
         void SessionClose(Guid simulationGuid, bool forced = false, bool setActive = false, bool maxRecordingTime = false);
         void KeepAlive();
+        DateTime LastKeepAlive { get; }
         /// <summary>
         /// All arguments are optional; default(Guid) and default(DateTime) stand for a caller id
         /// and client time that were not given.

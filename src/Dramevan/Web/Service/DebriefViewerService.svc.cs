@@ -2,14 +2,8 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.ServiceModel;
-using Avs.BusinessLayer;
-using Avs.DataAccessLayer;
-using Avs.DataAccessLayer.FileSystemManagers;
 using Avs.Poco;
-using Avs.Repositories;
 using Dramevan.Web.Model;
-using Dramevan.Web.ServerProtocol;
-using AvsFilesWriter;
 using CSharp.Library;
 using avs;
 

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace Dramevan.Web.JsonModel
+{
+    public class EcoHubUsers
+    {
+        public EcoHubUsers()
+        {
+            CourseUsers = new List<EcoHubUser>();
+        }
+
+        public List<EcoHubUser> CourseUsers { get; set; }
+    }
+}

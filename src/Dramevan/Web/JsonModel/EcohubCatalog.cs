@@ -1,0 +1,15 @@
+namespace Dramevan.Web.JsonModel
+{
+    /// <summary>
+    /// An item of an EcoHub course catalog.
+    /// </summary>
+    public class EcohubCatalog
+    {
+        public string Tag { get; set; }
+        public string Meta { get; set; }
+        public string Group { get; set; }
+        public string ReadUrl { get; set; }
+        public string UpdateUrl { get; set; }
+        public string DeleteUrl { get; set; }
+    }
+}

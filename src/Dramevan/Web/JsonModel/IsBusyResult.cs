@@ -1,0 +1,8 @@
+namespace Dramevan.Web.JsonModel
+{
+    public class IsBusyResult
+    {
+        public bool IsBusy { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -250,7 +250,7 @@ namespace Dramevan.Web
             Catalog simulationActivityCatalog = GetSimulationActivityCatalogFromSSX(filepath);
 
             //validate that ecohub file exists
-            if (!simulationActivityCatalog.PathAndFileNames.Contains("ecohub.xml"))
+            if (!simulationActivityCatalog.PathAndFileNames.Any(file => Path.GetFileName(file) == "ecohub.xml"))
             {
                 throw new WebFaultException<WebFaultExceptionMessage>(
                     new WebFaultExceptionMessage { Id = WebFaultExceptions.ExceptionMessage, Message = Dramevan.Shared.AppResources.EcoHubUploadInternalErrorMessage }, HttpStatusCode.InternalServerError);

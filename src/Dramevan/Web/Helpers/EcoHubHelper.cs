@@ -144,8 +144,9 @@ namespace Dramevan.Web.Helpers
             try
             {
                 // Each path is rebased by replacing the source root text with the destination
-                // root. Folders are created before the copy loop so every File.Copy target
-                // directory already exists.
+                // root. Folders, the destination root among them, are created before the copy
+                // loop so every File.Copy target directory already exists.
+                Directory.CreateDirectory(tempSimulationPath);
                 foreach (string dirPath in Directory.GetDirectories(simulationPath, "*", SearchOption.AllDirectories))
                     Directory.CreateDirectory(dirPath.Replace(simulationPath, tempSimulationPath));
 
@@ -382,7 +383,7 @@ namespace Dramevan.Web.Helpers
             {
                 // Keys are paths relative to folderPath with forward slashes. For example,
                 // folderPath\Manager\ecohub.xml gives "Manager/ecohub.xml".
-                string fileShortName = file.Replace(folderPath + "\\", string.Empty);
+                string fileShortName = file.Replace(folderPath + Path.DirectorySeparatorChar, string.Empty);
                 fileShortName = fileShortName.Replace("\\", "/");
                 string contents = File.ReadAllText(file);
                 // Backslashes must be escaped before quotes. If quotes were escaped first, the
@@ -495,6 +496,7 @@ namespace Dramevan.Web.Helpers
                 var responseStream = webResponse.GetResponseStream();
                 var streamReader = new StreamReader(responseStream);
                 responseString = streamReader.ReadToEnd();
+                webResponse.Close();
             }
             catch (Exception)
             {}
@@ -878,6 +880,7 @@ namespace Dramevan.Web.Helpers
                 var responseStream = webResponse.GetResponseStream();
                 var streamReader = new StreamReader(responseStream);
                 response = streamReader.ReadToEnd();
+                webResponse.Close();
             }      
             catch (Exception ex)
             {

@@ -19,8 +19,6 @@ namespace Dramevan.Web.Tests
 {
     public class DebriefViewerServerModeTests : TestSite
     {
-        private static readonly DateTime Min = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
-        private static readonly DateTime Monday = new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
         private const string EventLog = "<Log><Students><Student Name=\"Ann Lee\" Role=\"Team leader\" /></Students>"
                                         + "<Instructors><Instructor Name=\"Tom Bay\" Role=\"Facilitator\" /></Instructors></Log>";
 

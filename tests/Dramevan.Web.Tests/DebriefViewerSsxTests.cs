@@ -15,8 +15,6 @@ namespace Dramevan.Web.Tests
 {
     public class DebriefViewerSsxTests : TestSite
     {
-        private static readonly DateTime Min = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
-        private static readonly DateTime Monday = new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
         private static readonly System.Text.Encoding Latin1 = System.Text.Encoding.GetEncoding("iso-8859-1");
         private readonly DebriefViewerService _service;
         private readonly ISimulationManager _manager;

@@ -19,6 +19,8 @@ namespace Dramevan.Web.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "dramevan-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string Sessions = Path.Combine(Root, "Sessions");
+        public static readonly DateTime Min = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
+        public static readonly DateTime Monday = new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
 
         static TestSite()
         {

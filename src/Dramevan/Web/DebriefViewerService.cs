@@ -677,7 +677,7 @@ namespace Dramevan.Web
             return getSessionChangeDate(simulation);
         }
 
-        private DateTime getSessionChangeDate(Poco.Simulation simulation)
+        internal DateTime getSessionChangeDate(Poco.Simulation simulation)
         {
             var lastChange = DateTimeExtension.JsonMinValue(default(DateTime));
             simulation.Files.ToList().ForEach(file =>

@@ -6,7 +6,6 @@ using Dramevan.Repositories.Interfaces;
 using Dramevan.Web.Helpers.DramevanFileParser;
 using Dramevan.Web.Helpers.Zip;
 using Dramevan.Web.JsonModel;
-using CSharp.Library.Extensions;
 using UnifiedTools_CS;
 
 namespace Dramevan.Web.Helpers
@@ -21,9 +20,7 @@ namespace Dramevan.Web.Helpers
         {
             Poco.Simulation simulation = FindSimulation(unitOfWork, simulationActivityId);
             var output = new Catalog();
-            output.ChangeDate = DateTime.SpecifyKind(
-                simulation.Files.Select(file => file.Updated).DefaultIfEmpty(DateTimeExtension.JsonMinValue(default(DateTime))).Max(),
-                DateTimeKind.Utc);
+            output.ChangeDate = new DebriefViewerService(unitOfWork, null).getSessionChangeDate(simulation);
             output.PathAndFileNames.AddRange(simulation.Files.Select(file => Protect.GetUnprotectedFileName(file.OrgPath)));
             return output;
         }
@@ -58,7 +55,7 @@ namespace Dramevan.Web.Helpers
             unitOfWork.Save();
         }
 
-        private static Poco.Simulation FindSimulation(IUnitOfWork unitOfWork, Guid simulationActivityId)
+        internal static Poco.Simulation FindSimulation(IUnitOfWork unitOfWork, Guid simulationActivityId)
         {
             var simulation = unitOfWork.Simulation.Get(x => x.Id == simulationActivityId, null, "Files").SingleOrDefault();
             if (simulation == null)

@@ -190,7 +190,7 @@ namespace Dramevan.Web.Helpers
             lock (_sync)
             {
                 Poco.Simulation simulation = FindSimulation(simulationGuid);
-                string path = Path.Combine(SiteConfiguration.WorkingDirectory(_unitOfWork), simulationGuid.ToString(), filename);
+                string path = SessionFolder(simulationGuid, filename);
                 DateTime written = System.IO.File.GetLastWriteTimeUtc(path);
                 simulation.Files.Add(new Poco.File { SimulationId = simulationGuid, Created = written, Updated = written, OrgPath = filename, ServerPath = path });
                 _unitOfWork.Save();
@@ -205,7 +205,7 @@ namespace Dramevan.Web.Helpers
             lock (_sync)
             {
                 Poco.Simulation simulation = FindSimulation(id);
-                string recordings = Path.Combine(SiteConfiguration.WorkingDirectory(_unitOfWork), id.ToString(), RecordingsFolder);
+                string recordings = SessionFolder(id, RecordingsFolder);
                 Directory.CreateDirectory(recordings);
                 foreach (Poco.File recording in FindSimulation(videoFragmentSession).Files.Where(IsRecordingFile).ToList())
                 {
@@ -226,7 +226,7 @@ namespace Dramevan.Web.Helpers
             lock (_sync)
             {
                 Poco.Simulation simulation = FindSimulation(simulationGuid);
-                string recordings = Path.Combine(SiteConfiguration.WorkingDirectory(_unitOfWork), simulationGuid.ToString(), RecordingsFolder);
+                string recordings = SessionFolder(simulationGuid, RecordingsFolder);
                 List<string> lost = (Directory.Exists(recordings) ? Directory.GetFiles(recordings) : new string[0])
                     .Select(path => Path.Combine(RecordingsFolder, Path.GetFileName(path)))
                     .Where(orgPath => simulation.Files.All(file => file.OrgPath != orgPath))
@@ -238,7 +238,7 @@ namespace Dramevan.Web.Helpers
 
         public string GetRecordingPathAndFileName(Guid recordingId)
         {
-            return Path.Combine(SiteConfiguration.WorkingDirectory(_unitOfWork), _activeSimulation.ToString(), RecordingsFolder, recordingId + ".avs");
+            return SessionFolder(_activeSimulation, RecordingsFolder, recordingId + ".avs");
         }
 
         public IGraph FindGraph(int deviceId)
@@ -347,12 +347,12 @@ namespace Dramevan.Web.Helpers
 
         private Poco.Simulation FindSimulation(Guid simulationGuid)
         {
-            Poco.Simulation simulation = _unitOfWork.Simulation.Get(x => x.Id == simulationGuid, null, "Files").SingleOrDefault();
-            if (simulation == null)
-            {
-                throw WebFaultExceptionMessage.Fault(HttpStatusCode.NotFound, WebFaultExceptions.CouldNotFindSimulation, "No simulation activity with that id");
-            }
-            return simulation;
+            return SimulationFileHandler.FindSimulation(_unitOfWork, simulationGuid);
+        }
+
+        private string SessionFolder(Guid simulationGuid, params string[] path)
+        {
+            return Path.Combine(new[] { SiteConfiguration.WorkingDirectory(_unitOfWork), simulationGuid.ToString() }.Concat(path).ToArray());
         }
 
         private void RaiseGraphError(IGraph graph)

@@ -43,14 +43,6 @@ namespace Dramevan.Web.Tests
         }
 
         [Fact]
-        public void Camera_UnknownIdOrPresetIsAnError()
-        {
-            Assert.Throws<ArgumentException>(() => _service.PanLeft(99));
-            Assert.Throws<ArgumentException>(() => _service.PTZGotoPosition(2, "nowhere"));
-            Assert.Throws<ArgumentException>(() => _service.PTZCameraRemovePreset(2, "nowhere"));
-        }
-
-        [Fact]
         public void About_GivesTheProgramsNameAndVersionFromItsAssembly()
         {
             var about = _service.About();

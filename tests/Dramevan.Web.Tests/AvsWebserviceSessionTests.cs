@@ -180,6 +180,7 @@ namespace Dramevan.Web.Tests
             Assert.Equal(WebFaultExceptions.NotEnoughDiskSpace, refused.Detail.Id);
             Assert.False(_manager.IsSessionActive);
             _service.SessionCreate(Guid.NewGuid(), 0, false);
+            Assert.True(_manager.IsSessionActive);
         }
     }
 }

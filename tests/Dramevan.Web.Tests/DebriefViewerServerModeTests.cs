@@ -147,7 +147,7 @@ namespace Dramevan.Web.Tests
             var handler = new ErrorHandler();
             Message fault = null;
 
-            handler.ProvideFault(WebFaultExceptionMessage.Fault(HttpStatusCode.NotFound, WebFaultExceptions.CouldNotFindSimulation, "gone"), MessageVersion.None, ref fault);
+            handler.ProvideFault(new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.CouldNotFindSimulation, Message = "gone" }, HttpStatusCode.NotFound), MessageVersion.None, ref fault);
             var notFound = (HttpResponseMessageProperty)fault.Properties[HttpResponseMessageProperty.Name];
             string body = fault.ToString();
             handler.ProvideFault(new InvalidOperationException("broken"), MessageVersion.None, ref fault);

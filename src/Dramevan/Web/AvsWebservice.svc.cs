@@ -182,13 +182,6 @@ namespace Dramevan.Web
         private ICameraManager _cameraManager;
         private IUnitOfWork _unitOfWork;
 
-        public AvsWebservice(ISimulationManager simulationManager, ICameraManager cameraManager, IUnitOfWork unitOfWork)
-        {
-            _simulationManager = simulationManager;
-            _cameraManager = cameraManager;
-            _unitOfWork = unitOfWork;
-        }
-
         public AvsWebservice()
         {
             _simulationManager = Bootstrapper.Container.Resolve<ISimulationManager>();
@@ -223,7 +216,7 @@ namespace Dramevan.Web
                     _simulationManager.StopRecording(id);
                     break;
                 default:
-                    throw InvalidArgument("The recording command must be start or stop, not " + command);
+                    throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.InvalidArgument, Message = "The recording command must be start or stop, not " + command }, HttpStatusCode.BadRequest);
             }
         }
 
@@ -341,7 +334,7 @@ namespace Dramevan.Web
             FilterType filter = FilterType.None;
             if (!string.IsNullOrEmpty(filterName) && (!Enum.TryParse(filterName, true, out filter) || !Enum.IsDefined(typeof(FilterType), filter)))
             {
-                throw InvalidArgument("Unknown filter " + filterName);
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.InvalidArgument, Message = "Unknown filter " + filterName }, HttpStatusCode.BadRequest);
             }
             var status = new SimViewStatus
             {
@@ -365,7 +358,7 @@ namespace Dramevan.Web
             Guid caller;
             if (!Guid.TryParse(callerId, out caller))
             {
-                throw InvalidArgument("The caller id is not a Guid: " + callerId);
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.InvalidArgument, Message = "The caller id is not a Guid: " + callerId }, HttpStatusCode.BadRequest);
             }
             _simulationManager.SessionCreate(caller, default(DateTime), false, hostname, username);
         }
@@ -385,7 +378,7 @@ namespace Dramevan.Web
             Guid layoutId;
             if (!Guid.TryParse(id, out layoutId))
             {
-                throw InvalidArgument("The layout id is not a Guid: " + id);
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.InvalidArgument, Message = "The layout id is not a Guid: " + id }, HttpStatusCode.BadRequest);
             }
             var layout = _unitOfWork.SelectedLayout.SingleOrDefault(x => x.UserName == username && x.Type == type);
             if (layout == null)
@@ -403,11 +396,6 @@ namespace Dramevan.Web
         {
             var layout = _unitOfWork.SelectedLayout.SingleOrDefault(x => x.UserName == username && x.Type == type);
             return layout == null ? Guid.Empty : layout.LayoutId;
-        }
-
-        private static WebFaultException<WebFaultExceptionMessage> InvalidArgument(string message)
-        {
-            return WebFaultExceptionMessage.Fault(HttpStatusCode.BadRequest, WebFaultExceptions.InvalidArgument, message);
         }
     }
 }

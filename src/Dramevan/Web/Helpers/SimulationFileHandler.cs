@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.ServiceModel.Web;
 using Dramevan.Repositories.Interfaces;
 using Dramevan.Web.Helpers.DramevanFileParser;
 using Dramevan.Web.Helpers.Zip;
@@ -37,8 +38,8 @@ namespace Dramevan.Web.Helpers
                 : simulation.Files.FirstOrDefault(x => string.Equals(Protect.GetUnprotectedFileName(x.OrgPath), orgPath, StringComparison.OrdinalIgnoreCase));
             if (file == null)
             {
-                throw WebFaultExceptionMessage.Fault(HttpStatusCode.NotFound, WebFaultExceptions.CouldNotFindFile,
-                    "The simulation activity has no file " + (isScenarioMedia ? "of scenario media" : orgPath));
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.CouldNotFindFile,
+                    Message = "The simulation activity has no file " + (isScenarioMedia ? "of scenario media" : orgPath) }, HttpStatusCode.NotFound);
             }
             Stream stream = Protect.ReadSimulationFileFromFile(file.ServerPath);
             return isScenarioMedia ? ScxHandler.GetFileFromSCX(stream, orgPath) : stream;
@@ -60,7 +61,7 @@ namespace Dramevan.Web.Helpers
             var simulation = unitOfWork.Simulation.Get(x => x.Id == simulationActivityId, null, "Files").SingleOrDefault();
             if (simulation == null)
             {
-                throw WebFaultExceptionMessage.Fault(HttpStatusCode.NotFound, WebFaultExceptions.CouldNotFindSimulation, "No simulation activity with that id");
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.CouldNotFindSimulation, Message = "No simulation activity with that id" }, HttpStatusCode.NotFound);
             }
             return simulation;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.ServiceModel.Web;
 using Avs.Poco;
 using Dramevan.Repositories.Interfaces;
 using Dramevan.Web.Helpers.CustomEventArgs;
@@ -70,8 +71,8 @@ namespace Dramevan.Web.Helpers
                     long freeMB = new DriveInfo(Path.GetFullPath(workingDirectory)).AvailableFreeSpace / (1024 * 1024);
                     if (freeMB < SiteConfiguration.MinimumFreeDiskSpaceMB)
                     {
-                        throw WebFaultExceptionMessage.Fault((HttpStatusCode)507, WebFaultExceptions.NotEnoughDiskSpace,
-                            string.Format("Only {0} MB are free for sessions; {1} MB are needed.", freeMB, SiteConfiguration.MinimumFreeDiskSpaceMB));
+                        throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.NotEnoughDiskSpace,
+                            Message = string.Format("Only {0} MB are free for sessions; {1} MB are needed.", freeMB, SiteConfiguration.MinimumFreeDiskSpaceMB) }, (HttpStatusCode)507);
                     }
                 }
                 if (IsSessionActive)
@@ -295,7 +296,10 @@ namespace Dramevan.Web.Helpers
 
         public void UpdateHtml()
         {
-            UpdateHtmlEvent?.Invoke(this, EventArgs.Empty);
+            if (UpdateHtmlEvent != null)
+            {
+                UpdateHtmlEvent(this, EventArgs.Empty);
+            }
         }
 
         public void AddCommentToSimulation(Comment comment)
@@ -340,8 +344,8 @@ namespace Dramevan.Web.Helpers
         {
             if (!IsSessionActive || simulationGuid != _activeSimulation)
             {
-                throw WebFaultExceptionMessage.Fault(HttpStatusCode.Conflict, WebFaultExceptions.SessionNotActive,
-                    "Session " + simulationGuid + " is not the active session.");
+                throw new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = WebFaultExceptions.SessionNotActive,
+                    Message = "Session " + simulationGuid + " is not the active session." }, HttpStatusCode.Conflict);
             }
         }
 
@@ -357,9 +361,9 @@ namespace Dramevan.Web.Helpers
 
         private void RaiseGraphError(IGraph graph)
         {
-            if (graph.Error != null)
+            if (graph.Error != null && ErrorMessageEvent != null)
             {
-                ErrorMessageEvent?.Invoke(this, new ErrorMessageEventArgs(graph.Error));
+                ErrorMessageEvent(this, new ErrorMessageEventArgs(graph.Error));
             }
         }
     }

@@ -1,6 +1,3 @@
-using System.Net;
-using System.ServiceModel.Web;
-
 namespace Dramevan.Web.JsonModel
 {
     /// <summary>
@@ -11,10 +8,5 @@ namespace Dramevan.Web.JsonModel
         public WebFaultExceptions Id { get; set; }
         public string Message { get; set; }
         public string TextKey { get; set; }
-
-        public static WebFaultException<WebFaultExceptionMessage> Fault(HttpStatusCode statusCode, WebFaultExceptions id, string message)
-        {
-            return new WebFaultException<WebFaultExceptionMessage>(new WebFaultExceptionMessage { Id = id, Message = message }, statusCode);
-        }
     }
 }

@@ -33,7 +33,7 @@ namespace Dramevan.Web.Helpers.AvsFileParser
             document.Load(Protect.ReadSimulationFileFromFile(filename));
             foreach (XmlNode participant in document.SelectNodes("/Log/Students/*|/Log/Instructors/*"))
             {
-                string role = participant.Attributes?["Role"]?.Value;
+                string role = participant.Attributes["Role"] != null ? participant.Attributes["Role"].Value : null;
                 if (!string.IsNullOrEmpty(role) && !_unitOfWork.ParticipantRole.Get(x => x.Name == role).Any())
                 {
                     _unitOfWork.ParticipantRole.Insert(new ParticipantRole { Id = Guid.NewGuid(), Name = role });

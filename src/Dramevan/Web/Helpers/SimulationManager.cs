@@ -185,7 +185,7 @@ namespace Dramevan.Web.Helpers
         {
             if (!recover)
             {
-                new SimulationFileHandler().PutSimulationActivityFileInDb(_unitOfWork, simulationGuid, filename, DateTime.MinValue, DateTime.UtcNow, stream);
+                new DebriefViewerService(_unitOfWork, this).PutSimulationActivityFileInDb(simulationGuid, filename, DateTime.MinValue, DateTime.UtcNow, stream);
                 return;
             }
             lock (_sync)

@@ -114,12 +114,13 @@ namespace Dramevan.Web.Tests
         }
 
         [Fact]
-        public void PutFiles_WithAStaleChangeDateSavesNothing()
+        public void PutFiles_WithAStaleChangeDateSavesNothingAndIsAConflict()
         {
             Guid id = NewSession();
             _service.PutSimulationActivityFiles(id, null, Min, Monday, Multipart("a.txt", "first"));
 
-            _service.PutSimulationActivityFiles(id, null, Monday.AddMinutes(-5), Monday.AddHours(1), Multipart("b.txt", "late"));
+            var stale = Fault(() => _service.PutSimulationActivityFiles(id, null, Monday.AddMinutes(-5), Monday.AddHours(1), Multipart("b.txt", "late")));
+            Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
             _service.PutSimulationActivityFiles(id, null, Monday, Monday.AddHours(2), Multipart("c.txt", "current"));
 
             Assert.Equal(new[] { "a.txt", "c.txt" }, Stored(id).Files.Select(f => f.OrgPath));

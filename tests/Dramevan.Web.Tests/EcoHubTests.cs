@@ -130,6 +130,19 @@ namespace Dramevan.Web.Tests
         }
 
         [Fact]
+        public void Upload_OfAUserWithOnlyANameAndATitleWithQuerySignsIsFoundAgain()
+        {
+            string ssx = Ssx(EcoHubXml(true).Replace("<fullName>" + Student + "</fullName>", "").Replace("Cardiac arrest", "A &amp; B #2 100%"),
+                "EventLog.xml", "<Log />");
+            _service.IsSsxFileUploadedToEcoHub(ssx);
+
+            Assert.True(_service.UploadSsxToEcoHub(ssx, null, false));
+
+            Assert.DoesNotContain(Student, Encoding.UTF8.GetString(_ecoHub.Uploads.Single(u => u.Tag == "json").Data));
+            Assert.Equal("sv", _service.IsSsxFileUploadedToEcoHub(ssx).Group);
+        }
+
+        [Fact]
         public void Upload_InServerModeTakesTheSessionsFolder()
         {
             _service.IsSsxFileUploadedToEcoHub(_ssx);

@@ -307,6 +307,8 @@ namespace Dramevan.Web
                 }
                 else if (!SiteConfiguration.IsSimViewer && !string.IsNullOrEmpty(sessionid))
                 {
+                    //a session's folder is named by its id, so an id that is no Guid names no folder
+                    directoryName = new Guid(sessionid).ToString();
                     //get simulation root path
                     var server = _unitOfWork.ServerConfig.Get().FirstOrDefault();
                     directoryPath = server.WorkingDirectory;
@@ -314,7 +316,6 @@ namespace Dramevan.Web
                     {
                         directoryPath = ConfigurationManager.AppSettings["pathToSaveFiles"];
                     }
-                    directoryName = sessionid;
                     filepath = Path.Combine(directoryPath, directoryName);
                     directoryPath = Path.Combine(directoryPath, "_" + directoryName); ;
                     EcoHubHelper.CopyDirectoryForUpload(filepath, directoryPath);
@@ -660,6 +661,16 @@ namespace Dramevan.Web
                     simulation.Active = true;
                     _unitOfWork.Save();
                     lastChange = getSessionChangeDate(simulation).ToUniversalTime();
+                }
+                else
+                {
+                    throw
+                        new WebFaultException<WebFaultExceptionMessage>(
+                            new WebFaultExceptionMessage
+                            {
+                                Id = WebFaultExceptions.ExceptionMessage,
+                                Message = "The simulation activity has changed since " + changeDate.ToString("o")
+                            }, HttpStatusCode.Conflict);
                 }
             }
         }

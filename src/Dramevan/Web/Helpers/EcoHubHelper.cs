@@ -116,8 +116,7 @@ namespace Dramevan.Web.Helpers
             try
             {
                 // An existing target folder is emptied first so files from an earlier extraction
-                // do not mix with this one. Every exception in this method, including a failed
-                // extraction, is swallowed.
+                // do not mix with this one. A failed extraction is logged and rethrown to the caller.
                 if (!Directory.Exists(folderPath))
                     Directory.CreateDirectory(folderPath);
                 else
@@ -134,8 +133,10 @@ namespace Dramevan.Web.Helpers
                 }
                 ZipHandler.ExtractZipFile(ssxPath, folderPath);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Instance.LogException(ex, ex.Message);
+                throw;
             }
         }
 
@@ -278,10 +279,12 @@ namespace Dramevan.Web.Helpers
                 {
                     XmlNode fullNameNode = selectedUsers[i].SelectSingleNode("fullName");
                     XmlNode nameNode = selectedUsers[i].SelectSingleNode("name");
-                    // Both the fullName and the name child are removed from every selected user.
+                    // The fullName and the name child, whichever a selected user has, are removed.
                     // The id element stays.
-                    selectedUsers[i].RemoveChild(fullNameNode);
-                    selectedUsers[i].RemoveChild(nameNode);
+                    if (fullNameNode != null)
+                        selectedUsers[i].RemoveChild(fullNameNode);
+                    if (nameNode != null)
+                        selectedUsers[i].RemoveChild(nameNode);
                 }
 
                 document.Save(ecoHubPath);
@@ -407,7 +410,7 @@ namespace Dramevan.Web.Helpers
             string uploadUrl = _ecoHubSettings.UploadURL +
                                 string.Format(@"&meta=%7B%22started%22%3A%22{0}%22%2C%22scenario_title%22%3A%22{1}%22%2C%22scenario_id%22%3A%22{2}%22%7D&tag={3}&group={4}&subSco={5}",
                                     started.ToString(),
-                                    _ecoHubSettings.Scenario.title,
+                                    Uri.EscapeDataString(_ecoHubSettings.Scenario.title),
                                     _ecoHubSettings.Scenario.id,
                                     "json", "sv", _ecoHubSettings.Scenario.id);
 
@@ -608,7 +611,7 @@ namespace Dramevan.Web.Helpers
                 string uploadUrl = _ecoHubSettings.UploadURL +
                                    string.Format(@"&meta=%7B%22started%22%3A%22{0}%22%2C%22scenario_title%22%3A%22{1}%22%2C%22scenario_id%22%3A%22{2}%22%7D&tag={3}&group={4}&subSco={5}",
                                         started.ToString(),
-                                        _ecoHubSettings.Scenario.title,
+                                        Uri.EscapeDataString(_ecoHubSettings.Scenario.title),
                                         _ecoHubSettings.Scenario.id,
                                         "ssx", "sv", _ecoHubSettings.Scenario.id);
 
@@ -674,7 +677,7 @@ namespace Dramevan.Web.Helpers
                 string uploadUrl = updateUrl +
                                    string.Format(@"&meta=%7B%22started%22%3A%22{0}%22%2C%22scenario_title%22%3A%22{1}%22%2C%22scenario_id%22%3A%22{2}%22%7D&tag={3}&group={4}&subSco={5}",
                                         started.ToString(),
-                                        _ecoHubSettings.Scenario.title,
+                                        Uri.EscapeDataString(_ecoHubSettings.Scenario.title),
                                         _ecoHubSettings.Scenario.id,
                                         "ssx", "sv", _ecoHubSettings.Scenario.id);
 

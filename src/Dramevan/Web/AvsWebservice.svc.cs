@@ -45,35 +45,35 @@ namespace Dramevan.Web
         void SessionRecord(Guid id, string command, int lic);
 
         //////// NB: BINARY DATA!!
-        [OperationContract]
-        [System.ServiceModel.Web.WebInvoke(Method = "PUT", UriTemplate = "session_add_file?id={id}&file_name={filename}")]
-        void SessionAddFile(Guid id, string filename, Stream stream);
-
         /// <summary>
         /// The file name comes from the query string while the body is the raw stream, which is why
         /// this is a PUT taking a Stream rather than a serialized object.
         /// </summary>
         [OperationContract]
-        [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "session_close?id={id}")]
-        void SessionClose(Guid id);
+        [System.ServiceModel.Web.WebInvoke(Method = "PUT", UriTemplate = "session_add_file?id={id}&file_name={filename}")]
+        void SessionAddFile(Guid id, string filename, Stream stream);
 
         /// <summary>
         /// Closing with this id ends recording for that session; later record or add-file calls
         /// name a session no longer active.
         /// </summary>
         [OperationContract]
+        [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "session_close?id={id}")]
+        void SessionClose(Guid id);
+
+        [OperationContract]
         [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "session_debrief?id={id}&lic={lic}")]
         void SessionDebrief(Guid id, int lic);
 
         //////// Control the SimView camera/microphone
-        [OperationContract]
-        [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "panleft?id={cameraid}")]
-        void PanLeft(int cameraid);
-
         /// <summary>
         /// Every camera operation below takes the camera id from the "id" query parameter, not from
         /// a parameter named cameraid.
         /// </summary>
+        [OperationContract]
+        [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "panleft?id={cameraid}")]
+        void PanLeft(int cameraid);
+
         [OperationContract]
         [System.ServiceModel.Web.WebInvoke(Method = "POST", UriTemplate = "panright?id={cameraid}")]
         void PanRight(int cameraid);

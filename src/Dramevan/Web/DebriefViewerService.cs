@@ -677,8 +677,7 @@ namespace Dramevan.Web
 
         private DateTime getSessionChangeDate(string filePath)
         {
-            Catalog catalog = new Catalog();
-            catalog = GetSimulationActivityCatalogFromSSX(filePath);
+            Catalog catalog = GetSimulationActivityCatalogFromSSX(filePath);
             return catalog.ChangeDate;
         }
 
@@ -699,7 +698,7 @@ namespace Dramevan.Web
                 }
             });
 
-            return lastChange = DateTime.SpecifyKind(lastChange, DateTimeKind.Utc);
+            return DateTime.SpecifyKind(lastChange, DateTimeKind.Utc);
         }
 
         internal string SaveFile(Poco.Simulation simulation, string pathToSaveFiles, string filename, byte[] content, DateTime newDate)

@@ -626,7 +626,6 @@ namespace Dramevan.Web.Helpers
                     result = true;
                 }
 
-                HttpStatusCode responseStatusCode = webResponse.StatusCode;
                 var responseReader = new StreamReader(webResponse.GetResponseStream());
                 string responseString = responseReader.ReadToEnd();
                 webResponse.Close();
@@ -690,7 +689,6 @@ namespace Dramevan.Web.Helpers
                     result = true;
                 }
 
-                HttpStatusCode responseStatusCode = webResponse.StatusCode;
                 var responseReader = new StreamReader(webResponse.GetResponseStream());
                 string responseString = responseReader.ReadToEnd();
                 webResponse.Close();
@@ -771,7 +769,7 @@ namespace Dramevan.Web.Helpers
             JObject json = JObject.Parse(responseString);
             // Returns 0 when the response carries no data._timestamp. Callers pass the returned
             // value to UpdateDataCallToEcoHub.
-            if ((object)json["data"]["_timestamp"] != null)
+            if (json["data"]["_timestamp"] != null)
             {
                 timestamp = (long)json["data"]["_timestamp"];
             }
@@ -898,7 +896,7 @@ namespace Dramevan.Web.Helpers
         {
             string usersUrl = string.Empty;
             JObject obj = JObject.Parse(json);
-            if ((object)obj["users"] != null)
+            if (obj["users"] != null)
             {
                 usersUrl = (string)obj["users"];
             }

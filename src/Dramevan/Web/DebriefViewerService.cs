@@ -338,7 +338,7 @@ namespace Dramevan.Web
                 //add base simulation id to file ECoHubId.json
                 result = EcoHubHelper.CreateAndUploadJsonFile(directoryPath);
                 //create ssx file to upload from changed folder
-                fileToUpload = EcoHubHelper.CreateSsxFileIForEcoHubUpload(directoryPath, directoryName);
+                fileToUpload = EcoHubHelper.CreateSsxFileForEcoHubUpload(directoryPath, directoryName);
                 //upload ssx file to shell service
                 result = EcoHubHelper.UploadSsxFileToEcoHub(fileToUpload, update);
 

@@ -452,14 +452,14 @@ namespace Dramevan.Web.Helpers
             }
         }
 
-        public static string CreateSsxFileIForEcoHubUpload(string folderPath, string fileName)
+        public static string CreateSsxFileForEcoHubUpload(string folderPath, string fileName)
         {
             const string extension = ".ssx";
             string parentdirectory = System.IO.Directory.GetParent(folderPath).FullName;
             // The zip name is prefixed with the hash of Started, or with "_" when Parse has not
             // run. Each run therefore gets its own file name.
-            var startedTicks = _ecoHubSettings != null ? _ecoHubSettings.Started.GetHashCode().ToString() : "_";
-            string shortFilename = Path.Combine(parentdirectory, startedTicks + fileName + extension);
+            var startedHash = _ecoHubSettings != null ? _ecoHubSettings.Started.GetHashCode().ToString() : "_";
+            string shortFilename = Path.Combine(parentdirectory, startedHash + fileName + extension);
 
             // Any earlier zip with the same name is deleted so the archive is built from scratch.
             if (File.Exists(shortFilename))
